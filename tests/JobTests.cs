@@ -93,8 +93,8 @@ public class JobTests {
         var launcher = new Launcher(store, null);
         var good = Fixture.Make("1.0.0");
         launcher.UseSeed(Fixture.Seed(good));
-        Release broken = Fixture.Stage(store, Fixture.Make("1.1.0", files));
-        store.Queue(broken);
+        var broken = Fixture.Make("1.1.0", files);
+        store.Queue(Fixture.Stage(store, broken));
         string status = "staged";
         GameSession session = launcher.StartGame(ref status, Health);
         try {
@@ -105,7 +105,7 @@ public class JobTests {
             Assert.False(new Store(store.Root, Fixture.Modulus).State.Trial);
         } finally { Fixture.Stop(session); }
         // A failing active slot hands over to the previous one, which becomes active.
-        Fixture.Stage(store, Fixture.Make("1.1.0", files));
+        Fixture.Stage(store, broken);
         store.State.Previous = good.Slot;
         store.State.Active = broken.Slot;
         status = "current";
@@ -116,7 +116,7 @@ public class JobTests {
             Assert.Equal("", store.State.Previous);
         } finally { Fixture.Stop(session); }
         store.State.Active = broken.Slot;
-        Fixture.Stage(store, Fixture.Make("1.1.0", files));
+        Fixture.Stage(store, broken);
         Assert.Throws<IOException>(() => launcher.StartGame(ref status, Health));
     }
 
