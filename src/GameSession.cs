@@ -44,7 +44,9 @@ sealed class GameSession : IDisposable {
         var clock=Stopwatch.StartNew();
         long seenAt=-1;
         string ready=Path.Combine(DirectoryPath,"ready");
-        while(!Game.WaitForExit(100)&&clock.Elapsed<timeout){
+        bool exited=false;
+        while(!exited&&clock.Elapsed<timeout){
+            exited=Game.WaitForExit(100);
             if(seenAt<0&&File.Exists(ready)){
                 try{
                     // The file may be half written or oversized while the game writes it; such
@@ -55,7 +57,7 @@ sealed class GameSession : IDisposable {
                 }catch(InvalidDataException){
                 }
             }
-            if(seenAt>=0&&clock.ElapsedMilliseconds-seenAt>=1500)return true;
+            if(!exited&&seenAt>=0&&clock.ElapsedMilliseconds-seenAt>=1500)return true;
         }
         if(Game.HasExited&&Game.ExitCode==0&&seenAt>=0)return true;
         // A failed start is killed and waited for, so the caller can fall back to another slot

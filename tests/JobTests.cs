@@ -64,6 +64,15 @@ public class JobTests {
             Assert.Equal("1.0.0\n", File.ReadAllText(Path.Combine(session.DirectoryPath, "ready")));
             Assert.Equal("current\n", Fixture.Status(session));
         } finally { Fixture.Stop(session); }
+        // A game that writes ready and exits with 0 before the first poll is healthy too.
+        var files = Fixture.GameFiles();
+        string game = "static class Quits { static void Main() { System.IO.File.WriteAllText(System.Environment.GetEnvironmentVariable(\"RISSALTO_UPDATE_SESSION\") + \"/ready\", \"1.0.0\\n\"); } }";
+        using (var compiler = new Microsoft.CSharp.CSharpCodeProvider())
+            files["Rissalto.Game.exe"] = File.ReadAllBytes(compiler.CompileAssemblyFromSource(new System.CodeDom.Compiler.CompilerParameters { GenerateExecutable = true, OutputAssembly = Path.Combine(Fixture.Folder(), "Quits.exe") }, game).PathToAssembly);
+        using (var quits = new GameSession(store, Fixture.Stage(store, Fixture.Make("1.0.0", files)).Slot, "current")) {
+            quits.Game.WaitForExit();
+            Assert.True(quits.WaitForHealthy(Health));
+        }
     }
 
     [Fact]
