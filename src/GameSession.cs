@@ -22,7 +22,7 @@ sealed class GameSession : IDisposable {
         Directory.CreateDirectory(DirectoryPath);
         try{
             Set("status",status);
-            var start=new ProcessStartInfo(Path.Combine(executable,"Rissalto.Game.exe")){
+            var start=new ProcessStartInfo(Path.Combine(executable,Release.Game)){
                 WorkingDirectory=executable,
                 UseShellExecute=false
             };

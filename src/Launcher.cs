@@ -33,7 +33,7 @@ sealed class Launcher {
     internal bool RunningGameExists() {
         string folder=store.Versions+Path.DirectorySeparatorChar;
         foreach(Process candidate in Process.GetProcessesByName(
-            Path.GetFileNameWithoutExtension("Rissalto.Game.exe"))){
+            Path.GetFileNameWithoutExtension(Release.Game))){
             using(candidate)
                 try{
                     if(candidate.MainModule.FileName.StartsWith(
@@ -50,7 +50,7 @@ sealed class Launcher {
     /// once; otherwise a newer one is queued.
     /// </summary>
     internal void UseSeed(string source) {
-        string receiptPath=Path.Combine(source,"release.rissalto");
+        string receiptPath=Path.Combine(source,Store.Receipt);
         string payload=Path.Combine(source,"payload.zip");
         if(!File.Exists(receiptPath)&&!File.Exists(payload))return;
         var release=store.ReadReceipt(receiptPath);

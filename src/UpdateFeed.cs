@@ -21,7 +21,7 @@ sealed class UpdateFeed : IDisposable {
         try {
             byte[] envelope;
             using (var memory = new MemoryStream()) {
-                Fetch(latest, memory, 16 * 1024, null, TimeSpan.FromSeconds(6), stop).GetAwaiter().GetResult();
+                Fetch(latest, memory, Release.EnvelopeLimit, null, TimeSpan.FromSeconds(6), stop).GetAwaiter().GetResult();
                 envelope = memory.ToArray();
             }
             Release release = store.ReadEnvelope(envelope);
