@@ -15,15 +15,15 @@ sealed class GameSession : IDisposable {
 
     internal GameSession(Store store,string slot,string status) {
         version=store.ReadInstalled(slot).Version;
-        string executable=store.DirectoryFor(slot);
+        string slotDirectory=store.DirectoryFor(slot);
         // A fresh GUID-named folder per launch, so a leftover folder from an earlier run is never
         // reused.
         DirectoryPath=Path.Combine(store.Root,"run-"+Guid.NewGuid().ToString("N"));
         Directory.CreateDirectory(DirectoryPath);
         try{
             Set("status",status);
-            var start=new ProcessStartInfo(Path.Combine(executable,Release.Game)){
-                WorkingDirectory=executable,
+            var start=new ProcessStartInfo(Path.Combine(slotDirectory,Release.Game)){
+                WorkingDirectory=slotDirectory,
                 UseShellExecute=false
             };
             start.EnvironmentVariables["RISSALTO_UPDATE_SESSION"]=DirectoryPath;
