@@ -265,11 +265,7 @@ sealed class Launcher {
             dynamic shell=Activator.CreateInstance(shellType);
             string shortcut=Path.Combine(programs,"SysaDex.lnk");
             // An existing shortcut is left untouched, even one that points elsewhere.
-            if(File.Exists(shortcut)) {
-                dynamic old=shell.CreateShortcut(shortcut);
-                if(IsOurShortcut(old,destination))return;
-                return;
-            }
+            if(File.Exists(shortcut))return;
             string legacyShortcut=Path.Combine(programs,"RISSALTO.lnk");
             // An old-name shortcut is removed only when it points at this launcher; a failed
             // delete still lets the new one be created.
